@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.DatabaseServices;
+using Teigha.DatabaseServices;
 
 namespace AcObjectExtensions
 {

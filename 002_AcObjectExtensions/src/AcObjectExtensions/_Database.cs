@@ -6,12 +6,10 @@ using System.Reflection;
 using Teigha.Runtime;
 using Teigha.Colors;
 using Teigha.Geometry;
-using Bricscad.Runtime;
 using Teigha.DatabaseServices;
 using Teigha.GraphicsInterface;
 using Bricscad.ApplicationServices;
 using Bricscad.EditorInput;
-using Teigha.Publishing;
 using BcAppExtensions;
 
 namespace AcObjectExtensions
@@ -843,7 +841,7 @@ namespace AcObjectExtensions
             {
                 return objId;
             }
-            else
+            else if (_AddIfNotExist)
             {
                 using (TextStyleTable acStStyTbl = (TextStyleTable)_tr.GetObject(_db.TextStyleTableId, OpenMode.ForWrite))
                 {

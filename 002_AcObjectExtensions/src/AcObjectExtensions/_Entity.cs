@@ -6,13 +6,7 @@ using Teigha.DatabaseServices.Filters;
 using Teigha.Runtime;
 using Teigha.Geometry;
 using Teigha.GraphicsInterface;
-using Teigha.BoundaryRepresentation;
 using Teigha.Colors;
-using Teigha.Comms;
-using Teigha.Internal;
-using Teigha.LayerManager;
-using Teigha.Ui;
-using Teigha.Units;
 using System.Reflection;
 using csExtensions;
 

@@ -5,13 +5,7 @@ using Teigha.DatabaseServices;
 using Teigha.Runtime;
 using Teigha.Geometry;
 using Teigha.GraphicsInterface;
-using Teigha.BoundaryRepresentation;
 using Teigha.Colors;
-using Teigha.Comms;
-using Teigha.Internal;
-using Teigha.LayerManager;
-using Teigha.Ui;
-using Teigha.Units;
 
 namespace AcObjectExtensions
 {
@@ -63,7 +57,7 @@ namespace AcObjectExtensions
                             Teigha.Geometry.Point2d _pnt = _boundary.EvaluatePoint(j);
                             _pointsbound.Add(_pnt.dtToPoint3d());
                             // Only the first curve's samples start _AllPoints. Later two-point
-                            // curves add only their end point.
+                            // curves that cannot be joined add only their end point.
                             if (_PolObj == null)
                             {
                                 _AllPoints.Add(_pnt.dtToPoint3d());
@@ -77,19 +71,29 @@ namespace AcObjectExtensions
                         }
                         else
                         {
-                            if (_pointsbound.Count == 2)
+                            // Each later curve is joined onto the running polyline. Only when the
+                            // join throws does a two-point curve add its end point to _AllPoints,
+                            // and a longer curve go to _MoreSegments, which is never returned.
+                            try
                             {
-                                _AllPoints.Add(_pointsbound[1]);
+                                _PolObj.JoinEntity(_curpoly);
                             }
-                            else
+                            catch
                             {
-                                _MoreSegments.Add(_curpoly);
+                                if (_pointsbound.Count == 2)
+                                {
+                                    _AllPoints.Add(_pointsbound[1]);
+                                }
+                                else
+                                {
+                                    _MoreSegments.Add(_curpoly);
+                                }
                             }
                         }
                     }
-                    // If the collected points give more segments than the first curve's polyline,
-                    // the loop is rebuilt from all of them. A first line (EndParam 1) plus three
-                    // more lines gives 5 points, and 4 > 1.
+                    // If the collected points give more segments than the joined polyline, the
+                    // loop is rebuilt from all of them. A first line (EndParam 1) plus three more
+                    // lines that could not be joined gives 5 points, and 4 > 1.
                     if (((int)_AllPoints.Count - 1) > _PolObj.EndParam)
                     {
                         _PolObj = _AllPoints.dtCreatePolyline2dBy();
