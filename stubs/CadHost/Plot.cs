@@ -37,11 +37,19 @@ namespace Teigha.DatabaseServices
         }
     }
 
-    /// <summary>A page setup. Its plot values are set through the PlotSettingsValidator.</summary>
+    /// <summary>
+    /// A page setup. Its plot values are set through the PlotSettingsValidator; a new one has no
+    /// device, medium, view or style sheet ("") and a custom scale of 1:1.
+    /// </summary>
     [Serializable]
     public class PlotSettings : DBObject
     {
-        public PlotSettings(bool modelType) { ModelType = modelType; PlotSettingsName = ""; }
+        public PlotSettings(bool modelType)
+        {
+            ModelType = modelType;
+            PlotSettingsName = PlotConfigurationName = CanonicalMediaName = PlotViewName = CurrentStyleSheet = "";
+            CustomPrintScale = new CustomScale(1, 1);
+        }
         public bool ModelType { get; private set; }
         public string PlotSettingsName { get; set; }
         public string PlotConfigurationName { get; internal set; }

@@ -42,8 +42,8 @@ namespace AcObjectExtensions
             // and the line breaks are kept.
             _mText.Contents = _mText.dtGetTextSting(true);
 
-            // Background entfernen
-            _mText.dtRemoveBackground();
+            // Background nur auf Wunsch entfernen
+            if (_IncludeBackground) _mText.dtRemoveBackground();
         }
 
         /// <summary>
