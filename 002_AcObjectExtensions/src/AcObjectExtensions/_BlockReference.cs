@@ -452,9 +452,9 @@ namespace AcObjectExtensions
         }
         internal static Dictionary<string, object> dtGetAttributes(this BlockReference _br, Transaction _tr, bool _AsObjectId)
         {
-            // Values are ObjectIds of the attribute references, keyed by tag. The flag argument is
-            // ignored, so true is always passed on.
-            return _AttributeCollection.dtGetAttributes(_br.AttributeCollection, _tr, true);
+            // Keyed by tag; the values are the attribute references' ObjectIds with _AsObjectId,
+            // otherwise their texts.
+            return _AttributeCollection.dtGetAttributes(_br.AttributeCollection, _tr, _AsObjectId);
         }
         internal static AttributeReference dtGetAttributeObject(this BlockReference _br, Transaction _tr, string _AttributeName)
         {
@@ -622,7 +622,7 @@ namespace AcObjectExtensions
 
         internal static void dtAddBlockAttributes(this BlockReference _br, Transaction _tr)
         {
-            // "*" is passed as the pattern text.
+            // The pattern "*" adds every non-constant attribute.
             _br.dtAddBlockAttributes(_tr, "*");
         }
         internal static void dtAddBlockAttributes(this BlockReference _br, Transaction _tr, string _AttNamePattern)
@@ -644,9 +644,9 @@ namespace AcObjectExtensions
                         {
                             AttributeDefinition attdef;
                             attdef = (AttributeDefinition)obj;
-                            // Constant definitions get no reference. The tag is compared
-                            // case-insensitively with the whole pattern text.
-                            if (!attdef.Constant && attdef.Tag.ToUpper() == _AttNamePattern.ToUpper())
+                            // Constant definitions get no reference. The pattern is "*" for
+                            // every tag or a comma list of tags, compared case-insensitively.
+                            if (!attdef.Constant && Array.Exists(_AttNamePattern.Split(','), _p => _p == "*" || _p.ToUpper() == attdef.Tag.ToUpper()))
                             {
                                 AttributeReference attref = new AttributeReference();
                                 attref.SetAttributeFromBlock(attdef, _br.BlockTransform);
