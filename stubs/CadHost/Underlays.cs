@@ -18,15 +18,10 @@ namespace Teigha.DatabaseServices
         }
     }
 
-    [Serializable]
-    public abstract class UnderlayDefinitionBase : DBObject
-    {
-        public string SourceFileName { get; set; }
-    }
-    [Serializable] public class PdfDefinition : UnderlayDefinitionBase { }
-    [Serializable] public class DwfDefinition : UnderlayDefinitionBase { }
-    [Serializable] public class DgnDefinition : UnderlayDefinitionBase { }
-    [Serializable] public class RasterImageDef : UnderlayDefinitionBase { }
+    [Serializable] public class PdfDefinition : DBObject { }
+    [Serializable] public class DwfDefinition : DBObject { }
+    [Serializable] public class DgnDefinition : DBObject { }
+    [Serializable] public class RasterImageDef : DBObject { }
 
     [Serializable]
     public abstract class UnderlayReference : Entity
