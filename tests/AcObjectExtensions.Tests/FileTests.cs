@@ -109,11 +109,12 @@ namespace AcObjectExtensions.Tests
             string target = Save(new Database(true, true), "target.dwg");
             Database db = new Database(true, true);
             Add(db.LayerTableId, new LayerTableRecord { Name = "L" });
-            Put(db, "A", Line(0, "L"), Line(5));
+            Put(db, "A", Line(0, "L"), Line(5), new BlockReference(Point3d.Origin, Put(db, "N", Line(1)).ObjectId));
             using (Transaction tr = db.TransactionManager.StartTransaction())
                 Assert.True(db.dtExportBlocks(tr, target, "A"));
             Database read = Read(target);
             Assert.Equal(new[] { "L", "0" }, Of<Line>(Block(read, "A")).Select(l => l.Layer));
+            Assert.Equal(Block(read, "N").ObjectId, Of<BlockReference>(Block(read, "A")).Single().BlockTableRecord);
             Assert.True(Open<LayerTable>(read.LayerTableId).Has("L"));
         }
 
