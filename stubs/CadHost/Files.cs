@@ -247,10 +247,10 @@ namespace Teigha.DatabaseServices
             xref.Erase();
         }
 
-        /// <summary>Reads the attached drawings again (with doNewOnly, only those not read yet).</summary>
+        /// <summary>Reads every attached drawing again.</summary>
         public void ResolveXrefs(bool useThreadEngine, bool doNewOnly)
         {
-            ReloadXrefs(new ObjectIdCollection(XrefRecords.Where(x => !doNewOnly || x._xrefDb == null).Select(x => x.ObjectId).ToArray()));
+            ReloadXrefs(new ObjectIdCollection(XrefRecords.Select(x => x.ObjectId).ToArray()));
         }
 
         public void ReloadXrefs(ObjectIdCollection xrefIds)
