@@ -93,7 +93,7 @@ namespace AcObjectExtensions.Tests
             }
         }
 
-        [Fact(Skip = "needs drawing files (issue 5)")]
+        [Fact]
         public void PageSetupIsImportedFromADrawingFile()
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
