@@ -1,6 +1,7 @@
 // Plain stand-in for the CAD host's .NET API (Teigha.DatabaseServices): curves. A line's parameter
 // runs from 0 to its length, an arc's over its angles, a polyline's from 0 to its number of
-// segments. It is no copy of the host; see README.
+// segments. Intersections and splits are exact for straight segments against straight segments
+// and arcs. It is no copy of the host; see README.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -185,9 +186,202 @@ namespace Teigha.DatabaseServices
 
 namespace Teigha.DatabaseServices
 {
+    public enum Intersect { OnBothOperands = 0 }
+
+    /// <summary>
+    /// Intersections and splitting, computed on the curves' pieces: straight segments and arcs
+    /// (center, radius, start angle, signed sweep). Exact for segment/segment and segment/arc.
+    /// </summary>
+    public partial class Curve
+    {
+        internal const double Tol = 1e-9;
+
+        internal class Piece
+        {
+            public Point3d A, B, C;
+            public bool IsArc;
+            public double R, A0, Sweep;
+            public Point3d At(double f) { return IsArc ? new Point3d(C.X + R * Math.Cos(A0 + f * Sweep), C.Y + R * Math.Sin(A0 + f * Sweep), C.Z) : A.Add(A.GetVectorTo(B).MultiplyBy(f)); }
+
+            /// <summary>Fraction 0..1 of the point on this piece, or NaN when it is not on it.</summary>
+            public double FractionOf(Point3d p)
+            {
+                double f;
+                if (!IsArc)
+                {
+                    double dx = B.X - A.X, dy = B.Y - A.Y, len2 = dx * dx + dy * dy;
+                    f = len2 == 0 ? 0 : ((p.X - A.X) * dx + (p.Y - A.Y) * dy) / len2;
+                }
+                else
+                {
+                    double rel = Normalize((Math.Atan2(p.Y - C.Y, p.X - C.X) - A0) * Math.Sign(Sweep));
+                    f = (rel > 2 * Math.PI - 1e-7 ? rel - 2 * Math.PI : rel) / Math.Abs(Sweep);
+                }
+                if (f < -1e-7 || f > 1 + 1e-7) return double.NaN;
+                f = Math.Max(0, Math.Min(1, f));
+                Point3d q = At(f);
+                return Math.Abs(q.X - p.X) + Math.Abs(q.Y - p.Y) < 1e-6 ? f : double.NaN;
+            }
+        }
+
+        internal static double Normalize(double angle)
+        {
+            angle %= 2 * Math.PI;
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
+        internal static double Cross(double ax, double ay, double bx, double by) { return ax * by - ay * bx; }
+
+        /// <summary>The curve's pieces in parameter order; piece i spans parameters ParamOf(i) to ParamOf(i+1).</summary>
+        internal abstract List<Piece> Pieces();
+        internal virtual double ParamOf(int piece, double fraction) { return StartParam + fraction * (EndParam - StartParam); }
+
+        public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
+        {
+            Curve other = entityPointer as Curve;
+            if (other == null) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "intersection with " + entityPointer.GetType().Name);
+            foreach (Piece p in Pieces())
+                foreach (Piece q in other.Pieces())
+                    foreach (double f in Crossings(p, q))
+                    {
+                        Point3d pt = p.At(f);
+                        if (!points.Any(x => Math.Abs(x.X - pt.X) + Math.Abs(x.Y - pt.Y) < 1e-7)) points.Add(pt);
+                    }
+        }
+
+        /// <summary>Fractions along p where it meets q (in plan).</summary>
+        private static IEnumerable<double> Crossings(Piece p, Piece q)
+        {
+            if (p.IsArc && q.IsArc) throw new Runtime.Exception(ErrorStatus.NotImplementedYet, "arc/arc intersection");
+            if (!p.IsArc && !q.IsArc)
+            {
+                double dx = p.B.X - p.A.X, dy = p.B.Y - p.A.Y, ex = q.B.X - q.A.X, ey = q.B.Y - q.A.Y;
+                double den = Cross(dx, dy, ex, ey);
+                if (Math.Abs(den) < 1e-12) yield break;
+                double t = Cross(q.A.X - p.A.X, q.A.Y - p.A.Y, ex, ey) / den, u = Cross(q.A.X - p.A.X, q.A.Y - p.A.Y, dx, dy) / den;
+                if (t >= -Tol && t <= 1 + Tol && u >= -Tol && u <= 1 + Tol) yield return Math.Max(0, Math.Min(1, t));
+                yield break;
+            }
+            Piece seg = p.IsArc ? q : p, arc = p.IsArc ? p : q;
+            double sx = seg.B.X - seg.A.X, sy = seg.B.Y - seg.A.Y, ox = seg.A.X - arc.C.X, oy = seg.A.Y - arc.C.Y;
+            double a = sx * sx + sy * sy, b = 2 * (sx * ox + sy * oy), c = ox * ox + oy * oy - arc.R * arc.R, disc = b * b - 4 * a * c;
+            if (a == 0 || disc < 0) yield break;
+            foreach (double t in new[] { (-b - Math.Sqrt(disc)) / (2 * a), (-b + Math.Sqrt(disc)) / (2 * a) }.Distinct())
+            {
+                if (t < -Tol || t > 1 + Tol) continue;
+                double f = arc.FractionOf(seg.At(t));
+                if (double.IsNaN(f)) continue;
+                yield return p.IsArc ? f : Math.Max(0, Math.Min(1, t));
+            }
+        }
+
+        public double GetParameterAtPoint(Point3d point)
+        {
+            List<Piece> pieces = Pieces();
+            for (int i = 0; i < pieces.Count; i++)
+            {
+                double f = pieces[i].FractionOf(point);
+                if (!double.IsNaN(f)) return ParamOf(i, f);
+            }
+            throw new Runtime.Exception(ErrorStatus.InvalidInput, "point is not on the curve");
+        }
+
+        /// <summary>The pieces between the given points, in parameter order; a closed curve is cut open at each point.</summary>
+        public DBObjectCollection GetSplitCurves(Point3dCollection points)
+        {
+            bool closed = this is Polyline2d && ((Polyline2d)this).Closed;
+            double s = StartParam, e = EndParam, len = e - s;
+            List<double> ts = new List<double>();
+            foreach (double t in points.Select(GetParameterAtPoint).Select(t => closed && t >= e - Tol ? s : t).OrderBy(t => t))
+                if ((closed || (t > s + Tol && t < e - Tol)) && (ts.Count == 0 || t - ts.Last() > Tol)) ts.Add(t);
+            DBObjectCollection result = new DBObjectCollection();
+            if (closed && ts.Count > 0) ts.Add(ts[0] + len);
+            else { ts.Insert(0, s); ts.Add(e); }
+            for (int i = 0; i + 1 < ts.Count; i++) result.Add(SubCurve(ts[i], ts[i + 1]));
+            return result;
+        }
+
+        /// <summary>A copy of this curve (same properties) running from parameter a to b.</summary>
+        internal abstract Curve SubCurve(double a, double b);
+    }
+
+    public partial class Line
+    {
+        internal override List<Piece> Pieces() { return new List<Piece> { new Piece { A = Start, B = End } }; }
+
+        internal override Curve SubCurve(double a, double b)
+        {
+            Line piece = (Line)Clone();
+            piece.Start = GetPointAtParameter(a);
+            piece.End = GetPointAtParameter(b);
+            return piece;
+        }
+    }
+
+    public partial class Arc
+    {
+        internal override List<Piece> Pieces()
+        {
+            return new List<Piece> { new Piece { IsArc = true, C = Center, R = Radius, A0 = StartParam, Sweep = EndParam - StartParam, A = StartPoint, B = EndPoint } };
+        }
+
+        internal override Curve SubCurve(double a, double b)
+        {
+            Arc piece = (Arc)Clone();
+            piece.StartAngle = Normalize(a);
+            piece.EndAngle = Normalize(b);
+            return piece;
+        }
+    }
+
     public partial class Polyline2d
     {
-        // TODO(issue 3)
-        public void JoinEntity(Entity secondaryEntity) { throw new NotImplementedException(); }
+        internal override List<Piece> Pieces()
+        {
+            List<Piece> pieces = new List<Piece>();
+            for (int seg = 0; seg < SegmentCount; seg++)
+            {
+                Piece p = new Piece { A = Vertex(seg), B = Vertex(seg + 1) };
+                if (_bulges[seg] != 0)
+                {
+                    p.IsArc = true;
+                    BulgeArc(p.A, p.B, _bulges[seg], out p.C, out p.R, out p.A0, out p.Sweep);
+                }
+                pieces.Add(p);
+            }
+            return pieces;
+        }
+
+        internal override double ParamOf(int piece, double fraction) { return piece + fraction; }
+
+        internal override Curve SubCurve(double a, double b)
+        {
+            int n = SegmentCount;
+            List<double> ts = new List<double> { a };
+            for (double k = Math.Floor(a) + 1; k < b - Tol; k++) if (k > a + Tol) ts.Add(k);
+            ts.Add(b);
+            Polyline2d piece = (Polyline2d)Clone();
+            piece.Closed = false;
+            piece._vertices = new List<Point3d>();
+            piece._bulges = new List<double>();
+            for (int i = 0; i < ts.Count; i++)
+            {
+                double t = ts[i] > n + Tol ? ts[i] - n : ts[i];
+                piece._vertices.Add(GetPointAtParameter(Math.Min(t, n)));
+                piece._bulges.Add(i + 1 < ts.Count ? Math.Tan((ts[i + 1] - ts[i]) * Math.Atan(_bulges[(int)Math.Floor(ts[i] + Tol) % n])) : 0);
+            }
+            return piece;
+        }
+
+        /// <summary>Appends another polyline whose start meets this one's end.</summary>
+        public void JoinEntity(Entity secondaryEntity)
+        {
+            Polyline2d other = secondaryEntity as Polyline2d;
+            if (other == null || !EndPoint.IsEqualTo(other.StartPoint))
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, "the entities cannot be joined");
+            _bulges[_bulges.Count - 1] = other._bulges[0];
+            _vertices.AddRange(other._vertices.Skip(1));
+            _bulges.AddRange(other._bulges.Skip(1));
+        }
     }
 }

@@ -387,9 +387,9 @@ namespace AcObjectExtensions
                     Entity ent = (Entity)_tr.GetObject(id, OpenMode.ForWrite);
                     if (ent.GetType() == typeof(BlockReference))
                     {
-                        // The nested call is given the caller's out lists in swapped order, and it
+                        // The nested call is given the caller's out lists, inside first, and it
                         // replaces them with new lists.
-                        dtGetClippedObjects((BlockReference)ent, _tr, out _EntitiesAussen, out _EntitiesInnen, _recursiv);
+                        dtGetClippedObjects((BlockReference)ent, _tr, out _EntitiesInnen, out _EntitiesAussen, _recursiv);
                     }
                 }
             }

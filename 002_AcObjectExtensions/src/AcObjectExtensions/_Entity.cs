@@ -32,6 +32,7 @@ namespace AcObjectExtensions
 
             using (SpatialFilter _SpatialFilter = new SpatialFilter())
             {
+                _SpatialFilter.Definition = _SpatialFilterDef;
                 _IsInside = _ent.dtIsInside(_tr, _PolygonPoints, _SpatialFilter);
             }
 
