@@ -192,7 +192,8 @@ namespace AcObjectExtensions.Tests
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTableRecord ms = db.dtGetModelSpace(tr);
-                ObjectId block = Block(tr, db, "C", new Line(P(-5, 5), P(15, 5)));
+                ObjectId inner = Block(tr, db, "Inner", new Line(P(0, 0), P(4, 0)));
+                ObjectId block = Block(tr, db, "C", new Line(P(-5, 5), P(15, 5)), new BlockReference(P(2, 2), inner));
                 BlockReference br = Insert(ms, block, P(100, 50), Math.PI / 2);
                 BlockReference plain = Insert(ms, block, P(0, 0));
 
@@ -221,8 +222,10 @@ namespace AcObjectExtensions.Tests
 
                 // the line (-5,5)-(15,5) runs from (95,45) to (95,65): inside from (95,50) to (95,60)
                 Assert.True(br.IsErased);
-                Line mid = (Line)Assert.Single(inside);
-                AssertAt(mid.StartPoint, 95, 50); AssertAt(mid.EndPoint, 95, 60);
+                // the nested block's line (2,2)-(6,2) is burst too and counts as inside
+                Assert.Equal(2, inside.Count);
+                AssertAt(((Line)inside[0]).StartPoint, 98, 52); AssertAt(((Line)inside[0]).EndPoint, 98, 56);
+                AssertAt(((Line)inside[1]).StartPoint, 95, 50); AssertAt(((Line)inside[1]).EndPoint, 95, 60);
                 Assert.Equal(2, outside.Count);
                 AssertAt(((Line)outside[0]).EndPoint, 95, 50);
                 AssertAt(((Line)outside[1]).StartPoint, 95, 60);

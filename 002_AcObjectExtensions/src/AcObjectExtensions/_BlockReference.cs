@@ -392,6 +392,8 @@ namespace AcObjectExtensions
                         dtGetClippedObjects((BlockReference)ent, _tr, out _EntitiesInnen, out _EntitiesAussen, _recursiv);
                     }
                 }
+                // A nested reference is erased by its own burst, so it is left out of the sorting below.
+                allexploded.RemoveAll(_id => ((ObjectId)_id).IsErased);
             }
             else
             {
