@@ -31,12 +31,8 @@ namespace Teigha.GraphicsInterface
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
         {
-            TypeFace = typeFace; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily;
+            TypeFace = typeFace;
         }
         public string TypeFace { get; private set; }
-        public bool Bold { get; private set; }
-        public bool Italic { get; private set; }
-        public int CharacterSet { get; private set; }
-        public int PitchAndFamily { get; private set; }
     }
 }

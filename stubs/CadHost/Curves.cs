@@ -113,7 +113,6 @@ namespace Teigha.DatabaseServices
         public Polyline2d() { }
         public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection bulges)
         {
-            PolyType = type;
             Elevation = elevation;
             Closed = closed;
             for (int i = 0; i < vertices.Count; i++)
@@ -129,7 +128,6 @@ namespace Teigha.DatabaseServices
             _bulges = new List<double>(_bulges);
         }
 
-        public Poly2dType PolyType { get; set; }
         public double Elevation { get; set; }
         public bool Closed { get; set; }
 

@@ -8,7 +8,7 @@ using Teigha.Runtime;
 
 namespace Teigha.DatabaseServices
 {
-    public enum DxfCode { ExtendedDataRegAppName = 1001, ExtendedDataAsciiString = 1000, ExtendedDataInteger32 = 1071, ExtendedDataReal = 1040 }
+    public enum DxfCode { ExtendedDataRegAppName = 1001, ExtendedDataAsciiString = 1000, ExtendedDataInteger32 = 1071 }
 
     [Serializable]
     public partial class DBObject : RXObject

@@ -8,7 +8,7 @@ using Teigha.Runtime;
 
 namespace Teigha.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
     public enum DwgVersion { Current = 33 }
     public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2 }
     public enum FindFileHint { Default = 0 }

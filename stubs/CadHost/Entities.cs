@@ -118,7 +118,6 @@ namespace Teigha.DatabaseServices
     public class AttributeDefinition : DBText
     {
         public string Tag { get; set; }
-        public string Prompt { get; set; }
         public bool Constant { get; set; }
     }
 

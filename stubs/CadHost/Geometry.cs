@@ -116,7 +116,6 @@ namespace Teigha.Geometry
             return new Matrix3d(m);
         }
         public Matrix3d PostMultiplyBy(Matrix3d rightSide) { return this * rightSide; }
-        public Matrix3d PreMultiplyBy(Matrix3d leftSide) { return leftSide * this; }
 
         /// <summary>Inverse of an affine matrix.</summary>
         public Matrix3d Inverse()

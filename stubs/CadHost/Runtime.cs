@@ -29,7 +29,6 @@ namespace Teigha.Runtime
         };
         private readonly Type _type;
         internal RXClass(Type type) { _type = type; }
-        public string Name { get { return _type.Name; } }
         public string DxfName
         {
             get

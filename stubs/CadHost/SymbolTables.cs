@@ -112,7 +112,6 @@ namespace Teigha.DatabaseServices
     public class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; }
-        public string Comments { get; set; }
     }
 
     [Serializable] public class RegAppTableRecord : SymbolTableRecord { }
