@@ -61,8 +61,10 @@ namespace Teigha.DatabaseServices
         }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public double StartAngle { get; set; }
-        public double EndAngle { get; set; }
+        private double _startAngle, _endAngle;
+        /// <summary>Kept in 0..2pi, as the host keeps them.</summary>
+        public double StartAngle { get { return _startAngle; } set { _startAngle = Normalize(value); } }
+        public double EndAngle { get { return _endAngle; } set { _endAngle = Normalize(value); } }
 
         public override double StartParam { get { return StartAngle; } }
         public override double EndParam

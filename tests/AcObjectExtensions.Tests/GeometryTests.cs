@@ -75,9 +75,9 @@ namespace AcObjectExtensions.Tests
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTableRecord ms = db.dtGetModelSpace(tr);
-                // a polyline square whose left side bulges out to (-5,5), and lines with an arc bulging out to (25,5)
+                // a polyline square whose left side bulges out to (-5,5), and lines with an arc between them bulging up to (25,15)
                 Polyline2d square = Poly(true, new double[] { 0, 0, 0, 1 }, P(0, 0), P(10, 0), P(10, 10), P(0, 10));
-                Entity[] curves = { new Line(P(20, 10), P(5, 10)), new Line(P(5, 10), P(5, 0)), new Line(P(5, 0), P(20, 0)), new Arc(P(20, 5), 5, -Math.PI / 2, Math.PI / 2) };
+                Entity[] curves = { new Line(P(20, 0), P(30, 0)), new Line(P(30, 0), P(30, 10)), new Arc(P(25, 10), 5, 0, Math.PI), new Line(P(20, 10), P(20, 0)) };
                 Hatch hatch = HatchOf(ms, tr, new Entity[] { square }, curves);
 
                 List<Polyline2d> polys = hatch.dtGetBoundaryAsPolylines().Cast<Polyline2d>().ToList();
@@ -88,8 +88,10 @@ namespace AcObjectExtensions.Tests
                 AssertAt(v[1], 10, 0); AssertAt(v[3], 0, 10);
                 AssertAt(polys[0].GetPointAtParameter(3.5), -5, 5);
                 v = Vertices(polys[1]);
-                AssertAt(v[0], 20, 10); AssertAt(v[1], 5, 10); AssertAt(v[2], 5, 0); AssertAt(v[3], 20, 0);
-                Assert.All(v.Skip(4), p => Assert.Equal(5, p.DistanceTo(P(20, 5)), 6));
+                Assert.Equal(8, v.Count);
+                AssertAt(v[0], 20, 0); AssertAt(v[1], 30, 0); AssertAt(v[2], 30, 10);
+                for (int k = 1; k <= 3; k++) AssertAt(v[2 + k], 25 + 5 * Math.Cos(k), 10 + 5 * Math.Sin(k));
+                AssertAt(v[6], 20, 10); AssertAt(v[7], 20, 0);
 
                 // 20 x 10 and two half discs of radius 5
                 Assert.Equal(200 + 25 * Math.PI, hatch.dtConvertToRegion().Area, 0.2);
@@ -141,7 +143,8 @@ namespace AcObjectExtensions.Tests
             {
                 BlockTableRecord ms = db.dtGetModelSpace(tr);
                 ObjectId inner = Block(tr, db, "Inner", new Line(P(0, 0), P(1, 0)));
-                BlockReference nested = new BlockReference(P(5, 0), inner);
+                // the nested reference is scaled non-uniformly, so it is taken apart by Explode
+                BlockReference nested = new BlockReference(P(5, 0), inner) { ScaleFactors = new Scale3d(1, 2, 1) };
                 ObjectId outer = Block(tr, db, "Outer", new Line(P(0, 0), P(0, 1)), nested);
                 BlockReference br = Insert(ms, outer, P(100, 0));
 
@@ -170,12 +173,12 @@ namespace AcObjectExtensions.Tests
                 StringWriter output = new StringWriter();
                 Console.SetOut(output);
                 List<object> pieces;
-                try { pieces = br.dtBurst(tr, true, true); }
+                try { pieces = br.dtBurst(tr, false, false); }
                 finally { Console.SetOut(before); }
 
                 Assert.Contains("S ungleichmäßig (2 1 1) skaliert", output.ToString());
                 Line line = (Line)Assert.Single(pieces);
-                Assert.Equal(ms.ObjectId, line.OwnerId);
+                Assert.Equal(ObjectId.Null, line.OwnerId);
                 AssertAt(line.EndPoint, 20, 10);
                 Assert.False(br.IsErased);
             }
@@ -193,7 +196,7 @@ namespace AcObjectExtensions.Tests
             {
                 BlockTableRecord ms = db.dtGetModelSpace(tr);
                 ObjectId inner = Block(tr, db, "Inner", new Line(P(0, 0), P(4, 0)));
-                ObjectId block = Block(tr, db, "C", new Line(P(-5, 5), P(15, 5)), new BlockReference(P(2, 2), inner));
+                ObjectId block = Block(tr, db, "C", new Line(P(-5, 5), P(15, 5)), new BlockReference(P(2, 2), inner), new BlockReference(P(30, 30), inner));
                 BlockReference br = Insert(ms, block, P(100, 50), Math.PI / 2);
                 BlockReference plain = Insert(ms, block, P(0, 0));
 
@@ -222,13 +225,14 @@ namespace AcObjectExtensions.Tests
 
                 // the line (-5,5)-(15,5) runs from (95,45) to (95,65): inside from (95,50) to (95,60)
                 Assert.True(br.IsErased);
-                // the nested block's line (2,2)-(6,2) is burst too and counts as inside
+                // the nested blocks' lines (2,2)-(6,2) and (30,30)-(34,30) are burst too and sorted against the frame
                 Assert.Equal(2, inside.Count);
-                AssertAt(((Line)inside[0]).StartPoint, 98, 52); AssertAt(((Line)inside[0]).EndPoint, 98, 56);
-                AssertAt(((Line)inside[1]).StartPoint, 95, 50); AssertAt(((Line)inside[1]).EndPoint, 95, 60);
-                Assert.Equal(2, outside.Count);
+                AssertAt(((Line)inside[0]).StartPoint, 95, 50); AssertAt(((Line)inside[0]).EndPoint, 95, 60);
+                AssertAt(((Line)inside[1]).StartPoint, 98, 52); AssertAt(((Line)inside[1]).EndPoint, 98, 56);
+                Assert.Equal(3, outside.Count);
                 AssertAt(((Line)outside[0]).EndPoint, 95, 50);
                 AssertAt(((Line)outside[1]).StartPoint, 95, 60);
+                AssertAt(((Line)outside[2]).StartPoint, 70, 80); AssertAt(((Line)outside[2]).EndPoint, 70, 84);
             }
         }
 
@@ -263,6 +267,10 @@ namespace AcObjectExtensions.Tests
                 Polyline2d cap = (Polyline2d)Assert.Single(polyParts[1]);
                 AssertAt(cap.StartPoint, 5 - Math.Sqrt(5), 10); AssertAt(cap.EndPoint, 5 + Math.Sqrt(5), 10);
                 Assert.Equal(11, cap.GeometricExtents.MaxPoint.Y, 3);
+
+                // an arc given from -90 to 90 degrees keeps its angles in 0..2pi and lies inside
+                Arc arc = (Arc)Assert.Single(sort(new Arc(P(5, 5), 3, -Math.PI / 2, Math.PI / 2))[0]);
+                Assert.Equal(1.5 * Math.PI, arc.StartAngle, 6);
 
                 DBText text = new DBText { Position = P(2, 2), Height = 1, TextString = "AB" };
                 Assert.Same(text, Assert.Single(sort(text)[0]));

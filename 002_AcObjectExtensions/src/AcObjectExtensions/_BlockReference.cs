@@ -21,8 +21,7 @@ namespace AcObjectExtensions
 
             Scale3d sf = _br.ScaleFactors;
             // A non-uniformly scaled reference is taken apart with Explode instead of cloning the
-            // definition's entities. In this branch the returned list always holds Entity objects,
-            // never ObjectIds, whatever _CreateNewObjects says.
+            // definition's entities. The returned list follows _CreateNewObjects as below.
             if (!sf.IsProportional())
             {
                 // insert entmpüllt nicht, also explode
@@ -37,8 +36,9 @@ namespace AcObjectExtensions
                         Entity objEntExp = (Entity)o;
 
                         // A reference with no owner is not in any space, so the exploded entities
-                        // are only collected and not appended to the database.
-                        if (_br.OwnerId == ObjectId.Null)
+                        // are only collected and not appended to the database; so too without
+                        // _CreateNewObjects.
+                        if (_br.OwnerId == ObjectId.Null || !_CreateNewObjects)
                         {
                             try
                             {
@@ -56,10 +56,8 @@ namespace AcObjectExtensions
                                 // The exploded entities go into the same space as the reference,
                                 // so they end up beside it.
                                 BlockTableRecord currentBTR = (BlockTableRecord)_tr.GetObject(_br.OwnerId, OpenMode.ForWrite);
-                                _BlockTableRecord.dtAppendEntity(currentBTR, _tr, objEntExp);
+                                _SourceOidCOllection.Add(_BlockTableRecord.dtAppendEntity(currentBTR, _tr, objEntExp));
                                 currentBTR.Close();
-
-                                _SourceOidCOllection.Add(objEntExp);
 
 
                             }
@@ -71,7 +69,7 @@ namespace AcObjectExtensions
 
                     }
 
-
+                    if (_EraseBlockReference) { _br.Erase(true); }
                 }
                 catch { }
 
@@ -191,8 +189,7 @@ namespace AcObjectExtensions
 
             if (_CreateNewObjects)
             {
-                // Items are cast to ObjectId, which holds only when the reference was
-                // proportionally scaled. The other branch yields Entity objects.
+                // With _CreateNewObjects both branches of dtBurst yield ObjectIds.
                 foreach (ObjectId ident in sub)
                 {
                     DBObject dbo = _tr.GetObject(ident, OpenMode.ForWrite);
@@ -382,18 +379,23 @@ namespace AcObjectExtensions
             if (_recursiv == true)
             {
                 allexploded = dtBurst(_br, _tr, true, true);
+                List<Entity> _NestedInnen = new List<Entity>();
                 foreach (ObjectId id in allexploded)
                 {
                     Entity ent = (Entity)_tr.GetObject(id, OpenMode.ForWrite);
                     if (ent.GetType() == typeof(BlockReference))
                     {
-                        // The nested call is given the caller's out lists, inside first, and it
-                        // replaces them with new lists.
-                        dtGetClippedObjects((BlockReference)ent, _tr, out _EntitiesInnen, out _EntitiesAussen, _recursiv);
+                        // The nested call fills lists of its own. Its outside pieces stay outside;
+                        // its inside pieces are sorted against this frame with the other pieces.
+                        List<Entity> _SubInnen, _SubAussen;
+                        dtGetClippedObjects((BlockReference)ent, _tr, out _SubInnen, out _SubAussen, _recursiv);
+                        _NestedInnen.AddRange(_SubInnen);
+                        _EntitiesAussen.AddRange(_SubAussen);
                     }
                 }
                 // A nested reference is erased by its own burst, so it is left out of the sorting below.
                 allexploded.RemoveAll(_id => ((ObjectId)_id).IsErased);
+                allexploded.AddRange(_NestedInnen);
             }
             else
             {
@@ -408,7 +410,7 @@ namespace AcObjectExtensions
             {
                 foreach (object id in allexploded)
                 {
-                    Entity ent = (Entity)_tr.GetObject((ObjectId)id, OpenMode.ForWrite);
+                    Entity ent = id as Entity ?? (Entity)_tr.GetObject((ObjectId)id, OpenMode.ForWrite);
                     _EntitiesInnen.Add(ent);
                 }
                 return;
@@ -423,7 +425,7 @@ namespace AcObjectExtensions
 
             foreach (object id in allexploded)
             {
-                Entity ent = (Entity)_tr.GetObject((ObjectId)id, OpenMode.ForWrite);
+                Entity ent = id as Entity ?? (Entity)_tr.GetObject((ObjectId)id, OpenMode.ForWrite);
                 List<Entity> insidelist = new List<Entity>();
                 List<Entity> outsidelist = new List<Entity>();
 

@@ -49,12 +49,11 @@ namespace AcObjectExtensions
                         Teigha.Geometry.Point3dCollection _pointsbound = new Teigha.Geometry.Point3dCollection();
                         double _EndPara = _boundary.GetParameterOf(_boundary.EndPoint);
                         double _StartPara = _boundary.GetParameterOf(_boundary.StartPoint);
-                        // Other loops are sampled at whole parameter steps from start to end.
-                        // Parameters 0 to 2.5 give samples at 0, 1 and 2, so the end point is not
-                        // sampled.
-                        for (double j = _StartPara; j <= _EndPara; j++)
+                        // Other loops are sampled at whole parameter steps from start to end, and
+                        // at the end itself: parameters 0 to 2.5 give samples at 0, 1, 2 and 2.5.
+                        for (double j = _StartPara; j < _EndPara + 1; j++)
                         {
-                            Teigha.Geometry.Point2d _pnt = _boundary.EvaluatePoint(j);
+                            Teigha.Geometry.Point2d _pnt = _boundary.EvaluatePoint(Math.Min(j, _EndPara));
                             _pointsbound.Add(_pnt.dtToPoint3d());
                             // Only the first curve's samples start _AllPoints. Later two-point
                             // curves that cannot be joined add only their end point.
