@@ -61,6 +61,16 @@ namespace Teigha.DatabaseServices
 
         /// <summary>Test-only: makes this anonymous block a variant of the dynamic definition.</summary>
         public void SetDynamicBlock(ObjectId dynamicBlockId) { _dynamicBlockId = dynamicBlockId; }
+
+        /// <summary>The anonymous variants made from this dynamic definition.</summary>
+        public ObjectIdCollection GetAnonymousBlockIds()
+        {
+            ObjectIdCollection ids = new ObjectIdCollection();
+            if (_db != null)
+                foreach (BlockTableRecord variant in _db.LiveObjects.OfType<BlockTableRecord>())
+                    if (variant._dynamicBlockId == ObjectId) ids.Add(variant.ObjectId);
+            return ids;
+        }
     }
 
     [Serializable]

@@ -1,7 +1,10 @@
 // Plain stand-in for the CAD host's .NET API (Teigha.DatabaseServices): multiline text.
 // It is no copy of the host; see README.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using Teigha.Geometry;
 
 namespace Teigha.DatabaseServices
 {
@@ -40,5 +43,32 @@ namespace Teigha.DatabaseServices
         }
 
         public bool BackgroundFill { get; set; }
+
+        /// <summary>The top left corner of the text.</summary>
+        public Point3d Location { get; set; }
+        public double TextHeight { get; set; } = 2.5;
+        /// <summary>The column width; 0 lets the text take the width of its longest line.</summary>
+        public double Width { get; set; }
+        public double Rotation { get; set; }
+
+        /// <summary>A box down from the location: one text height per line, as wide as Width.</summary>
+        internal override IEnumerable<Point3d> ExtentPoints()
+        {
+            string[] lines = Text.Split(new[] { "\r\n" }, StringSplitOptions.None);
+            double w = Width > 0 ? Width : TextHeight * lines.Max(l => l.Length), h = TextHeight * lines.Length;
+            double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
+            foreach (double[] p in new[] { new[] { 0.0, 0.0 }, new[] { w, 0.0 }, new[] { w, -h }, new[] { 0.0, -h } })
+                yield return new Point3d(Location.X + p[0] * c - p[1] * s, Location.Y + p[0] * s + p[1] * c, Location.Z);
+        }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            double angle, scale;
+            RotationAndScale(transform, out angle, out scale);
+            Location = Location.TransformBy(transform);
+            Rotation += angle;
+            TextHeight *= scale;
+            Width *= scale;
+        }
     }
 }

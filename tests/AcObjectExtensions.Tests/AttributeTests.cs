@@ -225,7 +225,13 @@ namespace AcObjectExtensions.Tests
                 ObjectId[] r = Enumerable.Range(0, 3).Select(i => d.dtInsert(Point3d.Origin, ms)).ToArray();
                 Ref(tr, r[1]).DynamicBlockReferencePropertyCollection[1].Value = "Top";
                 Ref(tr, r[2]).DynamicBlockReferencePropertyCollection[1].Value = "TOP";
-                Assert.Equal(new[] { r[1], r[2] }, d.dtGetBlockReferencesByViewState(tr, "top"));
+                // a reference on an anonymous variant of D is found with D's own references
+                BlockTableRecord variant = Block(db, tr, "*U", new Line(Point3d.Origin, new Point3d(1, 0, 0)));
+                variant.SetDynamicBlock(d.ObjectId);
+                ObjectId v = variant.dtInsert(Point3d.Origin, ms);
+                Ref(tr, v).DynamicBlockReferencePropertyCollection[1].Value = "Top";
+                Assert.Equal(new[] { r[1], r[2], v }, d.dtGetBlockReferencesByViewState(tr, "top"));
+                Assert.Equal(4, d.dtGetBlockReferencesCountIncludeNested(tr, db, true, true));
                 Assert.Equal(new[] { r[0] }, d.dtGetBlockReferencesByViewState(tr, "Front"));
                 Assert.Empty(b.dtGetBlockReferencesByViewState(tr, "Top"));
             }

@@ -148,9 +148,10 @@ namespace AcObjectExtensions.Tests
         {
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                ObjectId named = db.dtAddNamedBlock(tr, "Fenster", new List<Entity> { NewLine(12, 7, 13, 7) }, new Point3d(10, 5, 0));
-                Line moved = (Line)tr.GetObject(((BlockTableRecord)tr.GetObject(named, OpenMode.ForRead)).Cast<ObjectId>().Single(), OpenMode.ForRead);
-                Assert.Equal(new Point3d(2, 2, 0), moved.StartPoint);
+                ObjectId named = db.dtAddNamedBlock(tr, "Fenster", new List<Entity> { NewLine(12, 7, 13, 7), new MText { Contents = "Hallo", Location = new Point3d(11, 9, 0) } }, new Point3d(10, 5, 0));
+                List<Entity> moved = ((BlockTableRecord)tr.GetObject(named, OpenMode.ForRead)).Cast<ObjectId>().Select(i => (Entity)tr.GetObject(i, OpenMode.ForRead)).ToList();
+                Assert.Equal(new Point3d(2, 2, 0), ((Line)moved[0]).StartPoint);
+                Assert.Equal(new Point3d(1, 4, 0), ((MText)moved[1]).Location);
 
                 ObjectId u1 = db.dtAddUnnamedBlock(tr, "U");
                 ObjectId u2 = db.dtAddUnnamedBlock(tr, "U", new List<Entity> { NewLine(1, 1, 2, 2) }, new Point3d(1, 1, 0));
@@ -160,9 +161,11 @@ namespace AcObjectExtensions.Tests
                 Assert.Equal(Point3d.Origin, ((Line)tr.GetObject(((BlockTableRecord)tr.GetObject(u2, OpenMode.ForRead)).Cast<ObjectId>().Single(), OpenMode.ForRead)).StartPoint);
 
                 ObjectId lineId = db.dtGetModelSpace(tr).dtAppendEntity(tr, NewLine(3, 4, 5, 4));
-                new ObjectIdCollection(new[] { lineId }).dtToBlock("Kopie");
-                BlockTableRecord copy = db.dtGetBlockTableRecord(tr, "Kopie");
-                Assert.Equal(new Point3d(3, 4, 0), ((Line)tr.GetObject(copy.Cast<ObjectId>().Single(), OpenMode.ForRead)).StartPoint);
+                ObjectId textId = db.dtGetModelSpace(tr).dtAppendEntity(tr, new MText { Contents = "Hallo", Location = new Point3d(6, 7, 0) });
+                new ObjectIdCollection(new[] { lineId, textId }).dtToBlock("Kopie");
+                List<ObjectId> copy = db.dtGetBlockTableRecord(tr, "Kopie").Cast<ObjectId>().ToList();
+                Assert.Equal(new Point3d(3, 4, 0), ((Line)tr.GetObject(copy[0], OpenMode.ForRead)).StartPoint);
+                Assert.Equal(new Point3d(6, 7, 0), ((MText)tr.GetObject(copy[1], OpenMode.ForRead)).Location);
                 Assert.False(lineId.IsErased);
             }
         }
@@ -185,14 +188,14 @@ namespace AcObjectExtensions.Tests
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTableRecord ms = db.dtGetModelSpace(tr);
-                List<ObjectId> ids = ms.dtAppendEntity(tr, new List<Entity> { NewLine(-1, 2, 3, 4), new DBPoint(new Point3d(5, -6, 7)) });
+                List<ObjectId> ids = ms.dtAppendEntity(tr, new List<Entity> { NewLine(-1, 2, 3, 4), new DBPoint(new Point3d(5, -6, 7)), new MText { Contents = "Hallo", Location = new Point3d(20, 30, 0), TextHeight = 1 } });
                 Assert.True(ids[0].dtIsTypeOf(tr, typeof(Line)));
                 Assert.False(ids[1].dtIsTypeOf(tr, typeof(Entity)));
                 ObjectIdCollection coll = ids.dtToObjectIdCollection();
                 Assert.Equal(ids, coll.dtToList());
                 Extents3d ext = coll.dtGeometricExtents(tr);
                 Assert.Equal(new Point3d(-1, -6, 0), ext.MinPoint);
-                Assert.Equal(new Point3d(5, 4, 7), ext.MaxPoint);
+                Assert.Equal(new Point3d(25, 30, 7), ext.MaxPoint);
                 Dictionary<string, ObjectId> upper = new Dictionary<string, ObjectId> { { "wand", ids[0] } }.dtKeyToUpper();
                 Assert.Equal(ids[0], upper["WAND"]);
             }

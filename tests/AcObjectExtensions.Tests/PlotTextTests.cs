@@ -181,14 +181,14 @@ namespace AcObjectExtensions.Tests
         [Fact]
         public void MultilineTextLosesItsFormats()
         {
-            MText mText = new MText { Contents = @"{\fArial|b1;\H2.5;Head}\P\C1;Price \\ 5\PEnd", BackgroundFill = true };
-            Assert.Equal(@"Head\PPrice \\ 5\PEnd", mText.dtGetTextSting(true));
-            Assert.Equal(@"HeadPrice \\ 5End", mText.dtGetTextSting(false));
+            MText mText = new MText { Contents = @"{\fArial|b1;\H2.5;Head}\P\C1;Price \\ 5 \{A\}\PEnd", BackgroundFill = true };
+            Assert.Equal(@"Head\PPrice \\ 5 \{A\}\PEnd", mText.dtGetTextSting(true));
+            Assert.Equal(@"HeadPrice \\ 5 \{A\}End", mText.dtGetTextSting(false));
             mText.dtRemoveFormats(false);
-            Assert.Equal(@"Head\PPrice \\ 5\PEnd", mText.Contents);
+            Assert.Equal(@"Head\PPrice \\ 5 \{A\}\PEnd", mText.Contents);
             Assert.True(mText.BackgroundFill);
             mText.dtRemoveFormats(true);
-            Assert.Equal(@"Head\PPrice \\ 5\PEnd", mText.Contents);
+            Assert.Equal(@"Head\PPrice \\ 5 \{A\}\PEnd", mText.Contents);
             Assert.False(mText.BackgroundFill);
         }
     }

@@ -639,6 +639,13 @@ namespace AcObjectExtensions
             // are therefore resolved by the caller's own owner walk, not by this call.
             Teigha.DatabaseServices.ObjectIdCollection retValue =
                 _btr.GetBlockReferenceIds(true, true);
+
+            // Dynamic references whose properties differ from the definition point at its
+            // anonymous variants, so their references are added on request.
+            if (_IncludeDynamicReferencies)
+                foreach (Teigha.DatabaseServices.ObjectId anonymousId in _btr.GetAnonymousBlockIds())
+                    foreach (Teigha.DatabaseServices.ObjectId id in ((Teigha.DatabaseServices.BlockTableRecord)_tr.GetObject(anonymousId, Teigha.DatabaseServices.OpenMode.ForRead)).GetBlockReferenceIds(true, true))
+                        retValue.Add(id);
           
             return retValue;
         }

@@ -24,7 +24,7 @@ namespace AcObjectExtensions
             foreach (string _zeile in _Zeilen)
             {
                 // neue Zeile
-                _rValue += (_firstLine ? "" : _IncludeLineBreak ? "\\P" : "") + _zeile.Replace("\\", "\\\\");
+                _rValue += (_firstLine ? "" : _IncludeLineBreak ? "\\P" : "") + _zeile.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}");
 
                 _firstLine = false;
             }
