@@ -47,18 +47,13 @@ namespace Teigha.DatabaseServices
         /// <summary>The top left corner of the text.</summary>
         public Point3d Location { get; set; }
         public double TextHeight { get; set; } = 2.5;
-        /// <summary>The column width; 0 lets the text take the width of its longest line.</summary>
-        public double Width { get; set; }
-        public double Rotation { get; set; }
 
-        /// <summary>A box down from the location: one text height per line, as wide as Width.</summary>
+        /// <summary>A box down from the location: one text height per line, as wide as the longest line.</summary>
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             string[] lines = Text.Split(new[] { "\r\n" }, StringSplitOptions.None);
-            double w = Width > 0 ? Width : TextHeight * lines.Max(l => l.Length), h = TextHeight * lines.Length;
-            double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
-            foreach (double[] p in new[] { new[] { 0.0, 0.0 }, new[] { w, 0.0 }, new[] { w, -h }, new[] { 0.0, -h } })
-                yield return new Point3d(Location.X + p[0] * c - p[1] * s, Location.Y + p[0] * s + p[1] * c, Location.Z);
+            yield return Location;
+            yield return new Point3d(Location.X + TextHeight * lines.Max(l => l.Length), Location.Y - TextHeight * lines.Length, Location.Z);
         }
 
         public override void TransformBy(Matrix3d transform)
@@ -66,9 +61,7 @@ namespace Teigha.DatabaseServices
             double angle, scale;
             RotationAndScale(transform, out angle, out scale);
             Location = Location.TransformBy(transform);
-            Rotation += angle;
             TextHeight *= scale;
-            Width *= scale;
         }
     }
 }
