@@ -115,7 +115,6 @@ namespace Teigha.DatabaseServices
         public Polyline2d() { }
         public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection bulges)
         {
-            Elevation = elevation;
             Closed = closed;
             for (int i = 0; i < vertices.Count; i++)
             {
@@ -130,7 +129,6 @@ namespace Teigha.DatabaseServices
             _bulges = new List<double>(_bulges);
         }
 
-        public double Elevation { get; set; }
         public bool Closed { get; set; }
 
         internal int SegmentCount { get { return _vertices.Count < 2 ? 0 : Closed ? _vertices.Count : _vertices.Count - 1; } }
@@ -179,7 +177,6 @@ namespace Teigha.DatabaseServices
         public override void TransformBy(Matrix3d transform)
         {
             _vertices = _vertices.Select(v => v.TransformBy(transform)).ToList();
-            if (_vertices.Count > 0) Elevation = _vertices[0].Z;
         }
     }
 }

@@ -46,11 +46,9 @@ namespace Teigha.DatabaseServices
     {
         public PlotSettings(bool modelType)
         {
-            ModelType = modelType;
             PlotSettingsName = PlotConfigurationName = CanonicalMediaName = PlotViewName = CurrentStyleSheet = "";
             CustomPrintScale = new CustomScale(1, 1);
         }
-        public bool ModelType { get; private set; }
         public string PlotSettingsName { get; set; }
         public string PlotConfigurationName { get; internal set; }
         public string CanonicalMediaName { get; internal set; }
@@ -69,7 +67,6 @@ namespace Teigha.DatabaseServices
         /// <summary>Takes every plot value of the other page setup, its name included.</summary>
         public void CopyFrom(PlotSettings other)
         {
-            ModelType = other.ModelType;
             PlotSettingsName = other.PlotSettingsName;
             PlotConfigurationName = other.PlotConfigurationName;
             CanonicalMediaName = other.CanonicalMediaName;
