@@ -54,8 +54,8 @@ namespace Teigha.Geometry
         public double Length { get { return Math.Sqrt(X * X + Y * Y + Z * Z); } }
         public Vector3d MultiplyBy(double value) { return new Vector3d(X * value, Y * value, Z * value); }
         public Vector3d TransformBy(Matrix3d leftSide) { Point3d p = leftSide.Apply(X, Y, Z, 0); return new Vector3d(p.X, p.Y, p.Z); }
-        public Vector3d CrossProduct(Vector3d v) { return new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X); }
-        public Vector3d GetNormal() { double l = Length; return new Vector3d(X / l, Y / l, Z / l); }
+        internal Vector3d CrossProduct(Vector3d v) { return new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X); }
+        internal Vector3d GetNormal() { double l = Length; return new Vector3d(X / l, Y / l, Z / l); }
     }
 
     /// <summary>A 4x4 matrix, row-major; a default value is the zero matrix.</summary>
@@ -66,15 +66,15 @@ namespace Teigha.Geometry
         private Matrix3d(double[] m) { _m = m; }
         private double this[int r, int c] { get { return _m == null ? 0 : _m[r * 4 + c]; } }
 
-        public static Matrix3d Identity
+        internal static Matrix3d Identity
         {
             get { return new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }); }
         }
-        public static Matrix3d Displacement(Vector3d v)
+        internal static Matrix3d Displacement(Vector3d v)
         {
             return new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
         }
-        public static Matrix3d Scaling(double factor, Point3d center)
+        internal static Matrix3d Scaling(double factor, Point3d center)
         {
             return Displacement(Point3d.Origin.GetVectorTo(center)) * Scaling(factor, factor, factor) * Displacement(center.GetVectorTo(Point3d.Origin));
         }
@@ -158,7 +158,7 @@ namespace Teigha.Geometry
     {
         public Plane(Point3d origin, Vector3d normal) { Origin = origin; Normal = normal; }
         public Point3d Origin { get; private set; }
-        public Vector3d Normal { get; private set; }
+        internal Vector3d Normal { get; private set; }
     }
 
     /// <summary>A list of values with the host collection's members; base of the point and double collections.</summary>
