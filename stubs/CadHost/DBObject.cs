@@ -117,13 +117,14 @@ namespace Teigha.DatabaseServices
     }
 
     [Serializable]
-    public class ResultBuffer : IEnumerable
+    public class ResultBuffer : IEnumerable, IDisposable
     {
         private readonly List<TypedValue> _values = new List<TypedValue>();
         public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { _values.AddRange(values); }
         public void Add(TypedValue value) { _values.Add(value); }
         public TypedValue[] AsArray() { return _values.ToArray(); }
+        public void Dispose() { }
         public IEnumerator GetEnumerator() { return _values.GetEnumerator(); }
     }
 

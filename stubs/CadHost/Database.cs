@@ -197,9 +197,18 @@ namespace Teigha.DatabaseServices
         private readonly Database _db;
         internal Transaction(Database db) { _db = db; }
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) { return Fetch(id, false); }
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) { return Fetch(id, openErased); }
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) { return Fetch(id, openErased); }
+        public DBObject GetObject(ObjectId id, OpenMode mode) { return GetObject(id, mode, false, false); }
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) { return GetObject(id, mode, openErased, false); }
+
+        /// <summary>An entity on a locked layer opens for write only when forced.</summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        {
+            DBObject obj = Fetch(id, openErased);
+            Entity ent = obj as Entity;
+            if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && ent != null && !ent.LayerId.IsNull && ((LayerTableRecord)ent.LayerId._obj).IsLocked)
+                throw new Runtime.Exception(ErrorStatus.OnLockedLayer);
+            return obj;
+        }
 
         internal static DBObject Fetch(ObjectId id, bool openErased)
         {

@@ -22,6 +22,17 @@ namespace Teigha.Geometry
     }
 
     [Serializable]
+    public struct Vector2d
+    {
+        private readonly double _x, _y;
+        public Vector2d(double x, double y) { _x = x; _y = y; }
+        public double X { get { return _x; } }
+        public double Y { get { return _y; } }
+        /// <summary>The angle from the X axis, in 0..2pi.</summary>
+        public double Angle { get { double a = Math.Atan2(_y, _x); return a < 0 ? a + 2 * Math.PI : a; } }
+    }
+
+    [Serializable]
     public struct Point3d
     {
         private readonly double _x, _y, _z;
@@ -66,7 +77,7 @@ namespace Teigha.Geometry
         private Matrix3d(double[] m) { _m = m; }
         private double this[int r, int c] { get { return _m == null ? 0 : _m[r * 4 + c]; } }
 
-        internal static Matrix3d Identity
+        public static Matrix3d Identity
         {
             get { return new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 }); }
         }

@@ -69,7 +69,8 @@ namespace Teigha.DatabaseServices
 
         /// <summary>
         /// A single polyline gives a polyline loop (the Polyline flag is added to the type); lines
-        /// and arcs give a loop of line segments and circular arcs, in the order given.
+        /// and arcs give a loop of line segments and circular arcs, in the order given, each running on
+        /// from the end of the one before.
         /// </summary>
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
         {
@@ -90,9 +91,14 @@ namespace Teigha.DatabaseServices
                 {
                     Line line = e as Line;
                     Arc arc = e as Arc;
-                    if (line != null) loop.Curves._items.Add(new LineSegment2d(To2d(line.StartPoint), To2d(line.EndPoint)));
-                    else if (arc != null) loop.Curves._items.Add(new CircularArc2d(To2d(arc.Center), arc.Radius, arc.StartParam, arc.EndParam));
-                    else throw new Runtime.Exception(ErrorStatus.InvalidInput, e.GetType().Name + " is no hatch boundary");
+                    if (line == null && arc == null) throw new Runtime.Exception(ErrorStatus.InvalidInput, e.GetType().Name + " is no hatch boundary");
+                    // The edges run head to tail: a curve whose end meets the previous edge runs backwards.
+                    Curve c = (Curve)e;
+                    Point2d last = loop.Curves._items.Count > 0 ? loop.Curves._items.Last().EndPoint : To2d(c.StartPoint);
+                    bool reversed = last.GetDistanceTo(To2d(c.StartPoint)) > 1e-6 && last.GetDistanceTo(To2d(c.EndPoint)) <= 1e-6;
+                    if (line != null) loop.Curves._items.Add(reversed ? new LineSegment2d(To2d(line.EndPoint), To2d(line.StartPoint)) : new LineSegment2d(To2d(line.StartPoint), To2d(line.EndPoint)));
+                    else if (reversed) loop.Curves._items.Add(new CircularArc2d(To2d(arc.Center), arc.Radius, 0, arc.EndParam - arc.StartParam, new Vector2d(Math.Cos(arc.EndParam), Math.Sin(arc.EndParam)), true));
+                    else loop.Curves._items.Add(new CircularArc2d(To2d(arc.Center), arc.Radius, arc.StartParam, arc.EndParam, new Vector2d(1, 0), false));
                 }
             }
             _loops.Add(loop);
@@ -108,7 +114,7 @@ namespace Teigha.DatabaseServices
             return _loops.SelectMany(l => l.AsCurves()).SelectMany(c => c.ExtentPoints());
         }
 
-        /// <summary>Every loop is transformed; arcs are taken as scaled alike in all directions.</summary>
+        /// <summary>Every loop is transformed; arcs are taken as scaled alike in all directions and turn their reference vector.</summary>
         public override void TransformBy(Matrix3d transform)
         {
             double angle, scale;
@@ -125,9 +131,13 @@ namespace Teigha.DatabaseServices
                 else
                 {
                     t.Curves = new Curve2dCollection();
-                    t.Curves._items.AddRange(l.Curves.Select(c => c is CircularArc2d
-                        ? (Curve2d)new CircularArc2d(move(((CircularArc2d)c).Center), ((CircularArc2d)c).Radius * scale, ((CircularArc2d)c).StartAngle + angle, ((CircularArc2d)c).EndAngle + angle)
-                        : new LineSegment2d(move(c.StartPoint), move(c.EndPoint))));
+                    t.Curves._items.AddRange(l.Curves.Select(c =>
+                    {
+                        CircularArc2d a = c as CircularArc2d;
+                        if (a == null) return (Curve2d)new LineSegment2d(move(c.StartPoint), move(c.EndPoint));
+                        double reference = a.ReferenceVector.Angle + angle;
+                        return new CircularArc2d(move(a.Center), a.Radius * scale, a.StartAngle, a.EndAngle, new Vector2d(Math.Cos(reference), Math.Sin(reference)), a.IsClockWise);
+                    }));
                 }
                 return t;
             }).ToList();
@@ -284,25 +294,35 @@ namespace Teigha.Geometry
         }
     }
 
-    /// <summary>A counter-clockwise arc from StartAngle to EndAngle (radians, EndAngle above StartAngle).</summary>
+    /// <summary>
+    /// An arc from StartAngle to EndAngle (radians, EndAngle above StartAngle), measured from the
+    /// reference vector, counter-clockwise or clockwise.
+    /// </summary>
     [Serializable]
     public class CircularArc2d : Curve2d
     {
-        internal CircularArc2d(Point2d center, double radius, double startAngle, double endAngle)
+        internal CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d referenceVector, bool isClockWise)
         {
             Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle;
+            ReferenceVector = referenceVector; IsClockWise = isClockWise;
         }
         public Point2d Center { get; private set; }
         public double Radius { get; private set; }
         public double StartAngle { get; private set; }
         public double EndAngle { get; private set; }
+        public Vector2d ReferenceVector { get; private set; }
+        public bool IsClockWise { get; private set; }
         internal override double StartParam { get { return StartAngle; } }
         internal override double EndParam { get { return EndAngle; } }
+
+        /// <summary>The angle from the X axis of the point at a parameter.</summary>
+        private double AngleAt(double param) { return ReferenceVector.Angle + (IsClockWise ? -param : param); }
 
         /// <summary>The point's angle, taken from StartAngle on.</summary>
         public override double GetParameterOf(Point2d point)
         {
-            double a = Math.Atan2(point.Y - Center.Y, point.X - Center.X);
+            double a = Math.Atan2(point.Y - Center.Y, point.X - Center.X) - ReferenceVector.Angle;
+            if (IsClockWise) a = -a;
             while (a < StartAngle - 1e-9) a += 2 * Math.PI;
             while (a >= StartAngle - 1e-9 + 2 * Math.PI) a -= 2 * Math.PI;
             return a;
@@ -310,12 +330,15 @@ namespace Teigha.Geometry
 
         public override Point2d EvaluatePoint(double param)
         {
-            return new Point2d(Center.X + Radius * Math.Cos(param), Center.Y + Radius * Math.Sin(param));
+            double a = AngleAt(param);
+            return new Point2d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a));
         }
 
         internal override Teigha.DatabaseServices.Curve ToCurve()
         {
-            return new Teigha.DatabaseServices.Arc(new Point3d(Center.X, Center.Y, 0), Radius, StartAngle, EndAngle);
+            Point3d center = new Point3d(Center.X, Center.Y, 0);
+            return IsClockWise ? new Teigha.DatabaseServices.Arc(center, Radius, AngleAt(EndAngle), AngleAt(StartAngle))
+                : new Teigha.DatabaseServices.Arc(center, Radius, AngleAt(StartAngle), AngleAt(EndAngle));
         }
     }
 

@@ -56,6 +56,7 @@ namespace Teigha.Runtime
         BadDwgFile = 180,
         DegenerateGeometry = 200,
         InvalidDwgVersion = 301,
+        OnLockedLayer,
     }
 
     [Serializable]

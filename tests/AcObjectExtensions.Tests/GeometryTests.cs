@@ -52,12 +52,14 @@ namespace AcObjectExtensions.Tests
             return br;
         }
 
-        private static Hatch HatchOf(BlockTableRecord ms, Transaction tr, params Entity[][] loops)
+        private static Hatch HatchOf(BlockTableRecord ms, Transaction tr, params Entity[][] loops) { return HatchOf(ms, tr, HatchLoopTypes.External, loops); }
+
+        private static Hatch HatchOf(BlockTableRecord ms, Transaction tr, HatchLoopTypes type, params Entity[][] loops)
         {
             Hatch h = new Hatch();
             ms.dtAppendEntity(tr, h);
             foreach (Entity[] loop in loops)
-                h.AppendLoop(HatchLoopTypes.External, new ObjectIdCollection(loop.Select(e => ms.dtAppendEntity(tr, e)).ToArray()));
+                h.AppendLoop(type, new ObjectIdCollection(loop.Select(e => ms.dtAppendEntity(tr, e)).ToArray()));
             return h;
         }
 
@@ -95,6 +97,13 @@ namespace AcObjectExtensions.Tests
 
                 // 20 x 10 and two half discs of radius 5
                 Assert.Equal(200 + 25 * Math.PI, hatch.dtConvertToRegion().Area, 0.2);
+
+                // an outermost square with a hole; and a loop whose arc, given from (20,10) to (30,10), runs clockwise back as a dent
+                Hatch holed = HatchOf(ms, tr, HatchLoopTypes.Outermost, new Entity[] { Poly(true, new double[4], P(0, 0), P(10, 0), P(10, 10), P(0, 10)) });
+                holed.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection(new[] { ms.dtAppendEntity(tr, Poly(true, new double[4], P(3, 3), P(7, 3), P(7, 7), P(3, 7))) }));
+                Assert.Equal(84, holed.dtConvertToRegion().Area, 6);
+                Hatch dented = HatchOf(ms, tr, HatchLoopTypes.External, new Entity[] { new Line(P(20, 0), P(30, 0)), new Line(P(30, 0), P(30, 10)), new Arc(P(25, 10), 5, Math.PI, 0), new Line(P(20, 10), P(20, 0)) });
+                Assert.Equal(100 - 12.5 * Math.PI, dented.dtConvertToRegion().Area, 0.2);
             }
         }
 
@@ -291,6 +300,12 @@ namespace AcObjectExtensions.Tests
                 AssertAt(inBox.MinPoint, 5, 2); AssertAt(inBox.MaxPoint, 10, 8);
                 Hatch outHatch = (Hatch)Assert.Single(hatchParts[1]);
                 Assert.Equal(2, outHatch.NumberOfLoops);
+                // a hatch that is only a hole gives no region: it goes outside whole, and no clone of it stays in the drawing
+                Hatch hole = HatchOf(ms, tr, HatchLoopTypes.Default, new Entity[] { Poly(true, new double[4], P(5, 2), P(15, 2), P(15, 8), P(5, 8)) });
+                hatchParts = sort(hole);
+                Assert.Empty(hatchParts[0]);
+                Assert.Equal(1, ((Hatch)Assert.Single(hatchParts[1])).NumberOfLoops);
+                Assert.DoesNotContain(ms, id => !id.IsErased && tr.GetObject(id, OpenMode.ForRead) is Hatch);
 
                 Assert.True(new Line(P(2, 2), P(3, 3)).dtIsInside(tr, square));
                 Assert.False(new Line(P(20, 20), P(30, 30)).dtIsInside(tr, square));

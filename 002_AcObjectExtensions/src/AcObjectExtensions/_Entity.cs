@@ -229,6 +229,7 @@ namespace AcObjectExtensions
                         _btr.dtAppendEntity(_tr, _Hatchclone);
 
                         DBObjectCollection _HatchRegionPolylines = new DBObjectCollection();
+                        Hatch _Hatchclone2 = null;
 
                         try
                         {
@@ -267,7 +268,7 @@ namespace AcObjectExtensions
 
                             DBObjectCollection _HatchRegionPolylines3 = _Hatch.dtGetBoundaryAsPolylines();
 
-                            Hatch _Hatchclone2 = (Hatch)_Hatch.Clone();
+                            _Hatchclone2 = (Hatch)_Hatch.Clone();
 
 
                             // Every loop is removed, so the inside hatch is bounded only by the
@@ -305,8 +306,15 @@ namespace AcObjectExtensions
                         }
                         catch
                         {
-                            // If the clipping fails, an unclipped copy of the whole hatch goes to
-                            // the outside list. The original is still erased below.
+                            // If the clipping fails, the clones appended so far are erased, and an
+                            // unclipped copy of the whole hatch is the only part, in the outside
+                            // list. The original is still erased below.
+                            foreach (Hatch _appended in new Hatch[] { _Hatchclone, _Hatchclone2 })
+                            {
+                                if (_appended != null && _appended.ObjectId != ObjectId.Null && !_appended.IsErased) { _appended.Erase(true); }
+                            }
+                            _EntitiesInnen.Clear();
+                            _EntitiesAussen.Clear();
                             _EntitiesAussen.Add((Hatch)_Hatch.Clone());
                         }
                         finally

@@ -137,9 +137,9 @@ namespace AcObjectExtensions
 
                     Teigha.DatabaseServices.Region _cr = _Poly.dtConvertToRegion();
 
-                    // The test compares the loop type's numeric flag value with External. Only
-                    // values above External go to _InnerRegions.
-                    if (_loop.LoopType.CompareTo(HatchLoopTypes.External) > 0)
+                    // Loop types are flags, and a polyline loop also carries the Polyline flag. A
+                    // loop flagged External or Outermost goes to _InnerRegions, any other is a hole.
+                    if ((_loop.LoopType & (HatchLoopTypes.External | HatchLoopTypes.Outermost)) != 0)
                     {
                         _InnerRegions.Add(_cr);
                     }
@@ -167,7 +167,12 @@ namespace AcObjectExtensions
                         else if (_boundary.GetType() == typeof(Teigha.Geometry.CircularArc2d))
                         {
                             Teigha.Geometry.CircularArc2d _arc = (Teigha.Geometry.CircularArc2d)_boundary;
-                            Teigha.DatabaseServices.Arc _segarc = new Teigha.DatabaseServices.Arc(_arc.Center.dtToPoint3d(), _arc.Radius, _arc.StartAngle, _arc.EndAngle);
+                            // The edge's angles are measured from its reference vector, clockwise for a
+                            // clockwise edge; the arc runs counter-clockwise, so it starts at the edge's end.
+                            double _RefAngle = _arc.ReferenceVector.Angle;
+                            Teigha.DatabaseServices.Arc _segarc = _arc.IsClockWise
+                                ? new Teigha.DatabaseServices.Arc(_arc.Center.dtToPoint3d(), _arc.Radius, _RefAngle - _arc.EndAngle, _RefAngle - _arc.StartAngle)
+                                : new Teigha.DatabaseServices.Arc(_arc.Center.dtToPoint3d(), _arc.Radius, _RefAngle + _arc.StartAngle, _RefAngle + _arc.EndAngle);
                             _AllSegments.Add(_segarc);
                         }
 
