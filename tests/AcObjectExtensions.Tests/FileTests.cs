@@ -116,6 +116,10 @@ namespace AcObjectExtensions.Tests
             Assert.Equal(new[] { "L", "0" }, Of<Line>(Block(read, "A")).Select(l => l.Layer));
             Assert.Equal(Block(read, "N").ObjectId, Of<BlockReference>(Block(read, "A")).Single().BlockTableRecord);
             Assert.True(Open<LayerTable>(read.LayerTableId).Has("L"));
+            // a target still open for input cannot be saved
+            using (new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+                Assert.False(db.dtExportBlocks(tr, target, "A"));
         }
 
         [Fact]
@@ -232,9 +236,10 @@ namespace AcObjectExtensions.Tests
             DBDictionary images = new DBDictionary();
             Open<DBDictionary>(db.NamedObjectsDictionaryId).SetAt("ACAD_IMAGE_DICT", images);
             ObjectId image = images.SetAt("I", new RasterImageDef());
-            Put(db, null, new BlockReference(Point3d.Origin, x), new RasterImage { ImageDefId = image });
-            ObjectId[] definitions = { image, Underlay(db, new PdfDefinition(), new PdfReference()),
-                Underlay(db, new DwfDefinition(), new DwfReference()), Underlay(db, new DgnDefinition(), new DgnReference()) };
+            Add(db.LayerTableId, new LayerTableRecord { Name = "Locked", IsLocked = true });
+            Put(db, null, new BlockReference(Point3d.Origin, x), new RasterImage { ImageDefId = image, Layer = "Locked" });
+            ObjectId[] definitions = { image, Underlay(db, new PdfDefinition(), new PdfReference { Layer = "Locked" }),
+                Underlay(db, new DwfDefinition(), new DwfReference { Layer = "Locked" }), Underlay(db, new DgnDefinition(), new DgnReference { Layer = "Locked" }) };
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 if (allAtOnce) db.dtLöseAllRefs(tr);

@@ -257,6 +257,15 @@ namespace AcObjectExtensions.Tests
             Assert.Equal(new[] { "B1", "B2" }, db.dtGetBlocksWithAttribute("Nr"));
             Assert.Equal(new[] { "B3" }, db.dtGetBlocksWithAttribute("TYP", true));
             Assert.Equal(new[] { "B1" }, db.dtGetBlocksWithAttribute("NAME", false));
+            // a wildcard is met by any matching tag, block by block, and leaves the caller's list alone
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                Block(db, tr, "P1", new AttributeDefinition { Tag = "POS1" });
+                Block(db, tr, "P2", new AttributeDefinition { Tag = "POSNR" });
+            }
+            List<string> tags = new List<string> { "Pos*" };
+            Assert.Equal(new[] { "P1", "P2" }, db.dtGetBlocksWithAttribute(tags));
+            Assert.Equal(new[] { "Pos*" }, tags);
         }
 
         [Fact]

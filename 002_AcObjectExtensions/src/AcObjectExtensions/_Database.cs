@@ -944,11 +944,11 @@ namespace AcObjectExtensions
             bool ret = false;
             if (File.Exists(_TargetFileName))
             {
+                // Opened with buildDefaultDrawing = false, because the whole content comes from
+                // the file read next.
+                Teigha.DatabaseServices.Database WorkingDb = new Teigha.DatabaseServices.Database(false, false);
                 try
                 {
-                    // Opened with buildDefaultDrawing = false, because the whole content comes
-                    // from the file read next.
-                    Teigha.DatabaseServices.Database WorkingDb = new Teigha.DatabaseServices.Database(false, false);
                     // Opened with ReadWrite share and allowCPConversion true, so the same file can
                     // be saved back after the import.
                     WorkingDb.ReadDwgFile(_TargetFileName, FileShare.ReadWrite, true, "");
@@ -968,9 +968,9 @@ namespace AcObjectExtensions
                         WorkingDb.SaveAs(_TargetFileName, DwgVersion.Current);
                     }
                     WorkingDb.CloseInput(true);
-                    WorkingDb.Dispose();
                 }
-                catch { }
+                catch { ret = false; }
+                finally { WorkingDb.Dispose(); }
             }
             return ret;
         }
@@ -2622,7 +2622,8 @@ namespace AcObjectExtensions
                 ObjectIdCollection ids = _db.dtGetAllObjectIds(_tr, new List<Type> { typeof(RasterImage) });
                 foreach (ObjectId Bildid in ids)
                 {
-                    RasterImage img = _tr.GetObject(Bildid, OpenMode.ForWrite) as RasterImage;
+                    // Opened with forceOpenOnLockedLayer = true, so images on locked layers go too.
+                    RasterImage img = _tr.GetObject(Bildid, OpenMode.ForWrite, false, true) as RasterImage;
                     using (img)
                     {
                         img.Erase(true);
@@ -2694,7 +2695,8 @@ namespace AcObjectExtensions
                 ObjectIdCollection ids = _db.dtGetAllObjectIds(_tr, new List<Type> { typeof(DwfReference) });
                 foreach (ObjectId id in ids)
                 {
-                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite);
+                    // Opened with forceOpenOnLockedLayer = true, so references on locked layers go too.
+                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite, false, true);
                     using (obj)
                     {
                         obj.Erase(true);
@@ -2757,7 +2759,8 @@ namespace AcObjectExtensions
                 ObjectIdCollection ids = _db.dtGetAllObjectIds(_tr, new List<Type> { typeof(PdfReference) });
                 foreach (ObjectId id in ids)
                 {
-                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite);
+                    // Opened with forceOpenOnLockedLayer = true, so references on locked layers go too.
+                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite, false, true);
                     using (obj)
                     {
                         obj.Erase(true);
@@ -2820,7 +2823,8 @@ namespace AcObjectExtensions
                 ObjectIdCollection ids = _db.dtGetAllObjectIds(_tr, new List<Type> { typeof(DgnReference) });
                 foreach (ObjectId id in ids)
                 {
-                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite);
+                    // Opened with forceOpenOnLockedLayer = true, so references on locked layers go too.
+                    DBObject obj = _tr.GetObject(id, OpenMode.ForWrite, false, true);
                     using (obj)
                     {
                         obj.Erase(true);
@@ -3018,25 +3022,17 @@ namespace AcObjectExtensions
                             }
                             else
                             {
-                                bool _isWildcardMatch = false;
                                 foreach (string _WildCardString in _Attributes)
                                 {
                                     // A pattern ending in "*" is a prefix match. For example,
-                                    // "POS*" matches the tags "POS1" and "POSNR".
+                                    // "POS*" matches the tags "POS1" and "POSNR". The pattern
+                                    // itself counts as found in this block.
                                     string _WildCardStringImDoubt = _WildCardString.Substring(0, _WildCardString.Length - 1);
                                     if (_WildCardString.EndsWith("*") && ((AttributeDefinition)ent).Tag.ToUpper().StartsWith(_WildCardStringImDoubt.ToUpper()))
                                     {
-                                        _AttributeHitDictionary[((AttributeDefinition)ent).Tag.ToUpper()] = true;
-                                        _isWildcardMatch = true;
+                                        _AttributeHitDictionary[_WildCardString.ToUpper()] = true;
                                         break;
                                     }
-                                }
-                                // A tag found through a wildcard is added to the search list, so
-                                // it is treated as required for every block checked after this
-                                // one.
-                                if (_isWildcardMatch && !_Attributes.Contains(((AttributeDefinition)ent).Tag))
-                                {
-                                    _Attributes.Add(((AttributeDefinition)ent).Tag);
                                 }
                             }
                         }
@@ -3045,21 +3041,18 @@ namespace AcObjectExtensions
                     btre.Close();
 
                     bool _BlockHatAlleAttribute = true;
-                    // Wildcard patterns themselves are never required. Only exact tags are
-                    // checked, and every flag is reset before the next block.
+                    // Every exact tag and every pattern must have been found, and every flag is
+                    // reset before the next block.
                     foreach (string _Att in _Attributes)
                     {
-                        if (!_Att.EndsWith("*"))
+                        if (!_AttributeHitDictionary[_Att.ToUpper()])
                         {
-                            if (!_AttributeHitDictionary[_Att.ToUpper()])
-                            {
-                                _BlockHatAlleAttribute = false;
-                            }
-                            _AttributeHitDictionary[_Att.ToUpper()] = false;
+                            _BlockHatAlleAttribute = false;
                         }
+                        _AttributeHitDictionary[_Att.ToUpper()] = false;
                     }
-                    // A block is listed only when it has every exact tag. A list of only wildcards
-                    // lists every block.
+                    // A block is listed only when it has every exact tag and a match for every
+                    // pattern.
                     if (_BlockHatAlleAttribute)
                     {
                         _BlockWithRequittedAtts.Add(_Blockname);
