@@ -288,11 +288,11 @@ namespace AcObjectExtensions
                 try
                 {
                     SpatialFilter shapefilter = (SpatialFilter)_tr.GetObject(_SpatialFilterId, OpenMode.ForRead);
-                    Matrix3d clipmatrix = new Matrix3d();
+                    Matrix3d clipmatrix = Matrix3d.Identity;
                     try
                     {
                         // Both matrices are read by property name through reflection. If a read
-                        // fails, an error is printed and the default matrix is kept.
+                        // fails, an error is printed and the identity matrix is kept.
                         System.Reflection.PropertyInfo clipproperty = shapefilter.GetType().GetProperty("ClipSpaceToWorldCoordinateSystemTransform");
                         clipmatrix = (Matrix3d)clipproperty.GetValue(shapefilter, null);
                     }
@@ -301,7 +301,7 @@ namespace AcObjectExtensions
                         AcMain.ErrorHandler.PrintError(new Exception("Fehler bei der Ermittlung von ClipSpaceToWorldCoordinateSystemTransform!"));
                     }
 
-                    Matrix3d orginvmatrix = new Matrix3d();
+                    Matrix3d orginvmatrix = Matrix3d.Identity;
                     try
                     {
                         System.Reflection.PropertyInfo orginvproperty = shapefilter.GetType().GetProperty("OriginalInverseBlockTransform");

@@ -612,8 +612,8 @@ namespace AcObjectExtensions
             // The block is written out to a separate database and inserted back under the new
             // name. This copies the definition together with everything it depends on, and it
             // leaves the source block unchanged.
-            Teigha.DatabaseServices.Database newDb = _btr.Database.Wblock(_btr.ObjectId);
-            return _btr.Database.Insert(_Name,newDb,false);
+            using (Teigha.DatabaseServices.Database newDb = _btr.Database.Wblock(_btr.ObjectId))
+                return _btr.Database.Insert(_Name,newDb,false);
         }
 
         #endregion

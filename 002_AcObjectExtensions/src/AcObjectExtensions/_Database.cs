@@ -918,8 +918,8 @@ namespace AcObjectExtensions
             // In object mode the record is opened for write in the caller's transaction.
             if (_AsObject)
             {
-                // When the name was not found, the id here is still null.
-                return _tr.GetObject(_recordId, OpenMode.ForWrite) as SymbolTableRecord;
+                // When the name was not found, the id here is still null, and so is the record.
+                return _recordId.IsNull ? null : _tr.GetObject(_recordId, OpenMode.ForWrite) as SymbolTableRecord;
             }
             else
             {
@@ -1004,12 +1004,13 @@ namespace AcObjectExtensions
             {
                 // Opened with buildDefaultDrawing true and noDocument true, and filled by
                 // ReadDwgFile.
-                Teigha.DatabaseServices.Database _BlockDb = new Teigha.DatabaseServices.Database(true, true);
-                _BlockDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
-                retBool = _db.dtImportBlocks(_tr, _BlockDb, _BlockNamesForImport);
-                // CloseInput(true) reads the whole file in before the database is disposed.
-                _BlockDb.CloseInput(true);
-                _BlockDb.Dispose();
+                using (Teigha.DatabaseServices.Database _BlockDb = new Teigha.DatabaseServices.Database(true, true))
+                {
+                    _BlockDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
+                    retBool = _db.dtImportBlocks(_tr, _BlockDb, _BlockNamesForImport);
+                    // CloseInput(true) reads the whole file in before the database is disposed.
+                    _BlockDb.CloseInput(true);
+                }
             }
             return retBool;
         }
@@ -1026,12 +1027,13 @@ namespace AcObjectExtensions
             bool retBool = false;
             if (File.Exists(_SourceFileName))
             {
-                Teigha.DatabaseServices.Database _BlockDb = new Teigha.DatabaseServices.Database(true, true);
-                _BlockDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
-                // An empty list imports all ordinary blocks.
-                retBool = _db.dtImportBlocks(_tr, _BlockDb, new List<string>());
-                _BlockDb.CloseInput(true);
-                _BlockDb.Dispose();
+                using (Teigha.DatabaseServices.Database _BlockDb = new Teigha.DatabaseServices.Database(true, true))
+                {
+                    _BlockDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
+                    // An empty list imports all ordinary blocks.
+                    retBool = _db.dtImportBlocks(_tr, _BlockDb, new List<string>());
+                    _BlockDb.CloseInput(true);
+                }
             }
             return retBool;
         }
@@ -1135,12 +1137,13 @@ namespace AcObjectExtensions
             bool retBool = false;
             if (File.Exists(_SourceFileName))
             {
-                Teigha.DatabaseServices.Database _sourceDb = new Teigha.DatabaseServices.Database(true, true);
-                _sourceDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
-                // Imports into this database from the file.
-                retBool = _db.dtImportSymbols(_sourceDb, _SymTableClassName, _SymbolNamesForImport);
-                _sourceDb.CloseInput(true);
-                _sourceDb.Dispose();
+                using (Teigha.DatabaseServices.Database _sourceDb = new Teigha.DatabaseServices.Database(true, true))
+                {
+                    _sourceDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
+                    // Imports into this database from the file.
+                    retBool = _db.dtImportSymbols(_sourceDb, _SymTableClassName, _SymbolNamesForImport);
+                    _sourceDb.CloseInput(true);
+                }
             }
             return retBool;
         }
@@ -1321,12 +1324,13 @@ namespace AcObjectExtensions
         {
             if (File.Exists(_SourceFileName))
             {
-                Teigha.DatabaseServices.Database _sourceDb = new Teigha.DatabaseServices.Database(true, true);
-                _sourceDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
-                // Imports from the opened file database.
-                _db.dtImportPlotSettings(_tr, _sourceDb, _PlotSettingsName);
-                _sourceDb.CloseInput(true);
-                _sourceDb.Dispose();
+                using (Teigha.DatabaseServices.Database _sourceDb = new Teigha.DatabaseServices.Database(true, true))
+                {
+                    _sourceDb.ReadDwgFile(_SourceFileName, FileShare.Read, true, "");
+                    // Imports from the opened file database.
+                    _db.dtImportPlotSettings(_tr, _sourceDb, _PlotSettingsName);
+                    _sourceDb.CloseInput(true);
+                }
             }
         }
 

@@ -267,6 +267,7 @@ namespace AcObjectExtensions
                             _SchnittRegion2.BooleanOperation(BooleanOperationType.BoolIntersect, _OutRegionHatch);
 
                             DBObjectCollection _HatchRegionPolylines3 = _Hatch.dtGetBoundaryAsPolylines();
+                            foreach (DBObject dbobj in _HatchRegionPolylines3) { dbobj.Dispose(); }
 
                             _Hatchclone2 = (Hatch)_Hatch.Clone();
 
@@ -353,6 +354,8 @@ namespace AcObjectExtensions
 
                     DBPoint _pnt1 = new DBPoint(_p1_2);
                     Extents3d _Ext1 = new Extents3d(_p1_2, _p1_2);
+                    _DiagonalSolid.Dispose();
+                    _pnt1.Dispose();
 
                     if (_p1_2.dtIsInside(_PolygonPoints))
                     {
@@ -500,6 +503,7 @@ namespace AcObjectExtensions
             }
             try { _ent.XData = _buffer; }
             catch { _Succ = false; }
+            _buffer.Dispose();
             return _Succ;
         }
 
@@ -513,6 +517,7 @@ namespace AcObjectExtensions
             _buffer.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, _key));
             try { _ent.XData = _buffer; }
             catch { _Succ = false; }
+            _buffer.Dispose();
             return _Succ;
         }
         #endregion ----------------------- dtGetEEDs, dtSetEEDs
@@ -571,6 +576,7 @@ namespace AcObjectExtensions
                         _NewBlockRef.dtAddBlockAttributes(_tr);
                         _NewBlockRef.AttributeCollection.dtSetAttributes(_tr, _AttribGekappt);
 
+                        _ent_up2.Dispose();
                         _ent_up2 = _NewBlockRef;
                     }
                 }

@@ -165,6 +165,7 @@ namespace AcObjectExtensions
                 // Saving happens inside the open transaction, so the file holds the objects as the
                 // database held them before the erase below.
                 _db.SaveAs(_nFileName, DwgVersion.Current);
+                _db.Dispose();
 
                 if (_ReInsertAsXRef)
                 {
