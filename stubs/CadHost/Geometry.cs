@@ -26,8 +26,6 @@ namespace Teigha.Geometry
     {
         private readonly double _x, _y;
         public Vector2d(double x, double y) { _x = x; _y = y; }
-        public double X { get { return _x; } }
-        public double Y { get { return _y; } }
         /// <summary>The angle from the X axis, in 0..2pi.</summary>
         public double Angle { get { double a = Math.Atan2(_y, _x); return a < 0 ? a + 2 * Math.PI : a; } }
     }

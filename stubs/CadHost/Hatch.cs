@@ -93,10 +93,10 @@ namespace Teigha.DatabaseServices
                     Arc arc = e as Arc;
                     if (line == null && arc == null) throw new Runtime.Exception(ErrorStatus.InvalidInput, e.GetType().Name + " is no hatch boundary");
                     // The edges run head to tail: a curve whose end meets the previous edge runs backwards.
-                    Curve c = (Curve)e;
-                    Point2d last = loop.Curves._items.Count > 0 ? loop.Curves._items.Last().EndPoint : To2d(c.StartPoint);
-                    bool reversed = last.GetDistanceTo(To2d(c.StartPoint)) > 1e-6 && last.GetDistanceTo(To2d(c.EndPoint)) <= 1e-6;
-                    if (line != null) loop.Curves._items.Add(reversed ? new LineSegment2d(To2d(line.EndPoint), To2d(line.StartPoint)) : new LineSegment2d(To2d(line.StartPoint), To2d(line.EndPoint)));
+                    Point2d start = To2d(((Curve)e).StartPoint), end = To2d(((Curve)e).EndPoint);
+                    Point2d last = loop.Curves._items.Count > 0 ? loop.Curves._items.Last().EndPoint : start;
+                    bool reversed = last.GetDistanceTo(start) > 1e-6 && last.GetDistanceTo(end) <= 1e-6;
+                    if (line != null) loop.Curves._items.Add(reversed ? new LineSegment2d(end, start) : new LineSegment2d(start, end));
                     else if (reversed) loop.Curves._items.Add(new CircularArc2d(To2d(arc.Center), arc.Radius, 0, arc.EndParam - arc.StartParam, new Vector2d(Math.Cos(arc.EndParam), Math.Sin(arc.EndParam)), true));
                     else loop.Curves._items.Add(new CircularArc2d(To2d(arc.Center), arc.Radius, arc.StartParam, arc.EndParam, new Vector2d(1, 0), false));
                 }

@@ -168,7 +168,8 @@ namespace AcObjectExtensions
                         {
                             Teigha.Geometry.CircularArc2d _arc = (Teigha.Geometry.CircularArc2d)_boundary;
                             // The edge's angles are measured from its reference vector, clockwise for a
-                            // clockwise edge; the arc runs counter-clockwise, so it starts at the edge's end.
+                            // clockwise edge. The arc runs counter-clockwise, so for a clockwise edge it
+                            // starts at the edge's end.
                             double _RefAngle = _arc.ReferenceVector.Angle;
                             Teigha.DatabaseServices.Arc _segarc = _arc.IsClockWise
                                 ? new Teigha.DatabaseServices.Arc(_arc.Center.dtToPoint3d(), _arc.Radius, _RefAngle - _arc.EndAngle, _RefAngle - _arc.StartAngle)
